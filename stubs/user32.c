@@ -3,12 +3,10 @@
  * une ligne "largeur hauteur fréquence" par mode, '#' en commentaire, '*' en fin de ligne pour le
  * mode courant de départ (sinon la première ligne). Un changement vers un mode listé devient le
  * mode courant de l'écran (en mémoire du processus) ; un mode absent est refusé. */
-#include <stdint.h>
 #include <stdio.h>
-#include <stdlib.h>
 #include <string.h>
+#include "win.h"
 
-typedef uint16_t WCHAR;
 typedef struct {
     WCHAR dmDeviceName[32];
     uint16_t dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
@@ -57,8 +55,8 @@ static int load_modes(Mode *modes, Mode *current)
 /* L'état d'un écran repart du fichier quand le réglage nomme un autre fichier. */
 static Display *display(const WCHAR *name, const Mode *initial)
 {
-    char dev[64] = "";
-    for (int i = 0; name && name[i] && i < 63; i++) { dev[i] = (char)name[i]; dev[i + 1] = 0; }
+    char dev[64];
+    narrow(name, dev, sizeof dev);
     const char *path = getenv("STUB_DISPLAY_MODES");
     Display *d = NULL;
     for (int i = 0; i < ndisplays; i++) if (strcmp(displays[i].dev, dev) == 0) d = &displays[i];

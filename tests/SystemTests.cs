@@ -49,6 +49,10 @@ public class SystemTests
         {
             Assert.Contains(T.S(new Dictionary<string, object> { { "pid", child.Id }, { "name", name + ".exe" } }),
                 ((List<object>)T.Run("proc.list")).Select(T.S));
+            var info = T.D(T.Run("proc.info", "{pid:" + child.Id + "}"));
+            Assert.Equal(exe, info["path"]);
+            Assert.True((long)info["memory"] > 0);
+            Assert.Equal("{\"path\":null,\"title\":\"\"}", T.S(T.Run("proc.info", "{pid:99999999}")));
             Assert.Equal("Idle", T.Run("proc.priority", "{pid:" + child.Id + ",level:'Idle'}"));
             Assert.Equal("High", T.Run("proc.priority", "{pid:" + child.Id + ",level:'RealTime'}"));
             Assert.Equal(1, T.Run("proc.kill", "{names:['" + name + ".EXE']}"));
