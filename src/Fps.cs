@@ -271,16 +271,17 @@ namespace Alrora
                 throw new Exception("Lecture des événements graphiques impossible.");
             }
             running = true;
+            ulong mine = trace;
             worker = new Thread(delegate()
             {
                 try
                 {
-                    ProcessTrace(new ulong[] { trace }, 1, IntPtr.Zero, IntPtr.Zero); // bloquant jusqu'à CloseTrace/arrêt
+                    ProcessTrace(new ulong[] { mine }, 1, IntPtr.Zero, IntPtr.Zero); // bloquant jusqu'à CloseTrace/arrêt
                 }
                 catch { }
                 // Clearing running here lets the next Start build a new session after the trace
-                // ends on its own.
-                running = false;
+                // ends on its own. A trace already replaced by a newer session leaves it alone.
+                if (trace == mine) running = false;
             });
             worker.IsBackground = true;
             worker.Start();

@@ -102,6 +102,7 @@ typedef struct {
 
 typedef struct {
     int used, closed, processing;
+    uint64_t handle; /* unique, comme sous Windows : jamais redonné à une autre trace */
     char logger[128];
     EVENT_TRACE_LOGFILEW logfile;
 } Trace;
@@ -202,7 +203,7 @@ uint64_t OpenTrace(EVENT_TRACE_LOGFILEW *log)
             narrow(log->LoggerName, traces[i].logger, sizeof traces[i].logger);
             traces[i].logfile = *log;
             traces[i].logfile.LogFileName = traces[i].logfile.LoggerName = NULL;
-            handle = (uint64_t)i + 1;
+            handle = traces[i].handle = (uint64_t)++generations << 8 | (uint64_t)(i + 1);
         }
     pthread_mutex_unlock(&lock);
     return handle;
@@ -210,7 +211,8 @@ uint64_t OpenTrace(EVENT_TRACE_LOGFILEW *log)
 
 static Trace *trace_at(uint64_t handle)
 {
-    return handle >= 1 && handle <= MAX_SESSIONS && traces[handle - 1].used ? &traces[handle - 1] : NULL;
+    uint64_t i = (handle & 0xFF) - 1;
+    return i < MAX_SESSIONS && traces[i].used && traces[i].handle == handle ? &traces[i] : NULL;
 }
 
 static int parse_guid(const char *s, GUID *g)
