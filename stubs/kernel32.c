@@ -32,14 +32,14 @@ BOOL QueryFullProcessImageNameW(ProcHandle *h, uint32_t flags, WCHAR *name, uint
     ssize_t n = readlink(link, path, sizeof path - 1);
     if (n < 0) return 0;
     uint32_t len = 0;
-    for (ssize_t i = 0; i < n; len++) {
-        unsigned char c = (unsigned char)path[i];
+    for (ssize_t i = 0; i < n;) { /* UTF-8 vers UTF-16 */
+        unsigned char c = (unsigned char)path[i++];
         int extra = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
         uint32_t cp = extra ? c & (0x3F >> extra) : c;
-        for (i++; extra-- > 0 && i < n; i++) cp = cp << 6 | (path[i] & 0x3F);
-        if (cp >= 0x10000 && len + 1 < *size) { cp -= 0x10000; name[len++] = (WCHAR)(0xD800 | cp >> 10); cp = 0xDC00 | (cp & 0x3FF); }
-        if (len + 1 >= *size) return 0;
-        name[len] = (WCHAR)cp;
+        while (extra-- > 0 && i < n) cp = cp << 6 | (path[i++] & 0x3F);
+        if (len + (cp >= 0x10000) + 1 >= *size) return 0;
+        if (cp >= 0x10000) { cp -= 0x10000; name[len++] = (WCHAR)(0xD800 | cp >> 10); cp = 0xDC00 | (cp & 0x3FF); }
+        name[len++] = (WCHAR)cp;
     }
     name[len] = 0;
     *size = len;
