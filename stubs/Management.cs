@@ -61,7 +61,6 @@ namespace System.Management
 
     public class ManagementObject : IDisposable
     {
-        readonly List<PropertyData> props = new List<PropertyData>();
         readonly Dictionary<string, string> row;
         readonly string select;
         internal ManagementObject(Dictionary<string, string> row, string select) { this.row = row; this.select = select; }
@@ -71,14 +70,11 @@ namespace System.Management
         {
             get
             {
-                if (props.Count == 0)
+                var props = new List<PropertyData>();
+                foreach (string n in select.Trim() == "*" ? (IEnumerable<string>)row.Keys : select.Split(','))
                 {
-                    IEnumerable<string> names = select.Trim() == "*" ? (IEnumerable<string>)row.Keys : select.Split(',');
-                    foreach (string n in names)
-                    {
-                        string v;
-                        props.Add(new PropertyData(n.Trim(), row.TryGetValue(n.Trim(), out v) ? v : null));
-                    }
+                    string v;
+                    props.Add(new PropertyData(n.Trim(), row.TryGetValue(n.Trim(), out v) ? v : null));
                 }
                 return props;
             }

@@ -4,7 +4,6 @@
  * mode courant de départ (sinon la première ligne). Un changement vers un mode listé devient le
  * mode courant de l'écran (en mémoire du processus) ; un mode absent est refusé. */
 #include <stdio.h>
-#include <string.h>
 #include "win.h"
 
 typedef struct {
@@ -64,7 +63,6 @@ static Display *display(const WCHAR *name, const Mode *initial)
         if (ndisplays == 16) return NULL;
         d = &displays[ndisplays++];
         strcpy(d->dev, dev);
-        d->path[0] = 1;
     }
     if (strncmp(d->path, path, sizeof d->path - 1) != 0) {
         snprintf(d->path, sizeof d->path, "%s", path);
