@@ -150,7 +150,7 @@ namespace Alrora
                     // Pids 0 and 4 are the Idle and System pseudo-processes.
                     if (p.Id <= 4) continue;
                     // Set quota and query information access, which EmptyWorkingSet requires.
-                    IntPtr h = OpenProcess(0x0200 | 0x0400, false, p.Id);
+                    IntPtr h = OpenProcess(0x0100 | 0x0400, false, p.Id);
                     if (h != IntPtr.Zero)
                     {
                         if (EmptyWorkingSet(h)) emptied++;

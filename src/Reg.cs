@@ -70,7 +70,7 @@ namespace Alrora
                     // Signed and unsigned inputs both work. For example, 4294967295 and -1 both
                     // store 0xFFFFFFFF.
                     case "DWord": key.SetValue(name, unchecked((int)(Convert.ToUInt32(Convert.ToInt64(value) & 0xFFFFFFFF))), RegistryValueKind.DWord); break;
-                    case "QWord": key.SetValue(name, Convert.ToInt64(value), RegistryValueKind.QWord); break;
+                    case "QWord": key.SetValue(name, Convert.ToDecimal(value) < 0 ? Convert.ToInt64(value) : unchecked((long)Convert.ToUInt64(value)), RegistryValueKind.QWord); break;
                     case "ExpandString": key.SetValue(name, Convert.ToString(value), RegistryValueKind.ExpandString); break;
                     case "Binary":
                     {

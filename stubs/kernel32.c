@@ -14,6 +14,7 @@ ProcHandle *OpenProcess(uint32_t access, BOOL inherit, int32_t pid)
     if (!alive(pid)) return NULL;
     ProcHandle *h = malloc(sizeof *h);
     h->pid = pid;
+    h->access = access;
     return h;
 }
 

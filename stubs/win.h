@@ -9,7 +9,7 @@ typedef uint16_t WCHAR;
 typedef int32_t BOOL;
 
 /* Handle de processus ou de jeton : kernel32 les ouvre et les ferme, advapi32 ouvre les jetons. */
-typedef struct { int pid; } ProcHandle;
+typedef struct { int pid; uint32_t access; } ProcHandle;
 #define CURRENT_PROCESS ((ProcHandle *)(intptr_t)-1)
 
 static inline int handle_pid(const ProcHandle *h)
