@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
-using System.Security.Principal;
-using Microsoft.Win32;
 
 namespace Alrora
 {
