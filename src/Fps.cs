@@ -352,7 +352,7 @@ namespace Alrora
                 return r;
             }
             double sum = 0;
-            foreach (float m in frames) { float d = m; sum += d; }
+            foreach (float d in frames) sum += d;
             var sorted = new List<float>(frames);
             sorted.Sort();
             // For example, 120 frames totalling 2000 ms give 60.0 FPS. low1 uses the same
@@ -361,12 +361,11 @@ namespace Alrora
             r["low1"] = Math.Round(1000.0 / Percentile(sorted, 0.99), 1);// 1 % le plus lent
             r["low01"] = Math.Round(1000.0 / Percentile(sorted, 0.999), 1);// 0.1 % le plus lent
             r["frametimeAvg"] = Math.Round(sum / frames.Count, 2);       // ms : temps d'une image (confort perçu)
-            r["frametimeP99"] = Math.Round((double)Percentile(sorted, 0.99), 2);
+            r["frametimeP99"] = Math.Round(Percentile(sorted, 0.99), 2);
             float median = Percentile(sorted, 0.5);
             int stutters = 0;
-            foreach (float m in frames)
+            foreach (float d in frames)
             {
-                float d = m;
                 // Both tests must hold. With a 4 ms median, a 10 ms frame exceeds twice the median
                 // but stays under 12 ms and is not counted. With an 8 ms median, 17 ms counts and
                 // 14 ms does not.
@@ -389,7 +388,7 @@ namespace Alrora
                 r["api"] = api;
                 // Plus d'image depuis 1,5 s : l'app n'arrive plus à rendre (gel, scène figée).
                 bool stale = lastPresent == 0 || now - lastPresent > freq * 3 / 2;
-                r["fps"] = stale ? null : (object)(recent.Count);
+                r["fps"] = stale ? null : (object)recent.Count;
                 // low1 comes from the last 300 frames only, about 2.5 s at 120 FPS, so it follows
                 // recent drops rather than the whole window.
                 var recentFrames = window.Count > 300 ? window.GetRange(window.Count - 300, 300) : new List<float>(window);

@@ -181,7 +181,7 @@ namespace Alrora
                 { "before", before.ullAvailPhys },
                 { "after", after.ullAvailPhys },
                 { "total", after.ullTotalPhys },
-                { "freed", after.ullAvailPhys > before.ullAvailPhys ? after.ullAvailPhys - before.ullAvailPhys : (ulong)0 },
+                { "freed", after.ullAvailPhys > before.ullAvailPhys ? after.ullAvailPhys - before.ullAvailPhys : 0 },
                 { "processes", emptied },
                 { "standbyPurged", standbyDone }
             };

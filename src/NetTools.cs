@@ -16,9 +16,8 @@ namespace Alrora
                 using (Ping p = new Ping())
                 {
                     PingReply r = p.Send(host, timeout);
-                    // RoundtripTime is a long, and the cast keeps both branches as long for the
-                    // caller.
-                    return r.Status == IPStatus.Success ? (object)r.RoundtripTime : -1L;
+                    // RoundtripTime is a long like -1L, so the caller gets a long either way.
+                    return r.Status == IPStatus.Success ? r.RoundtripTime : -1L;
                 }
             }
             catch { return -1L; }

@@ -34,8 +34,8 @@ namespace Alrora
             if (v is string[]) return v;
             // The registry returns DWORD and QWORD as signed values. They are reinterpreted so
             // that 0xFFFFFFFF is sent as 4294967295 and not -1.
-            if (kind == RegistryValueKind.DWord) { uint u = (uint)(int)v; return u; }
-            if (kind == RegistryValueKind.QWord) { ulong u = (ulong)(long)v; return u; }
+            if (kind == RegistryValueKind.DWord) return (uint)(int)v;
+            if (kind == RegistryValueKind.QWord) return (ulong)(long)v;
             return v;
         }
 
@@ -69,7 +69,7 @@ namespace Alrora
                 {
                     // Signed and unsigned inputs both work. For example, 4294967295 and -1 both
                     // store 0xFFFFFFFF.
-                    case "DWord": key.SetValue(name, unchecked((int)(Convert.ToUInt32(Convert.ToInt64(value) & 0xFFFFFFFF))), RegistryValueKind.DWord); break;
+                    case "DWord": key.SetValue(name, unchecked((int)Convert.ToUInt32(Convert.ToInt64(value) & 0xFFFFFFFF)), RegistryValueKind.DWord); break;
                     case "QWord": key.SetValue(name, Convert.ToDecimal(value) < 0 ? Convert.ToInt64(value) : unchecked((long)Convert.ToUInt64(value)), RegistryValueKind.QWord); break;
                     case "ExpandString": key.SetValue(name, Convert.ToString(value), RegistryValueKind.ExpandString); break;
                     case "Binary":
@@ -109,7 +109,7 @@ namespace Alrora
             using (RegistryKey root = Base(hive))
             using (RegistryKey key = root.OpenSubKey(path, false))
             {
-                return key == null ? (object)new string[0] : key.GetSubKeyNames();
+                return key == null ? new string[0] : key.GetSubKeyNames();
             }
         }
 
