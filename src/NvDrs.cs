@@ -18,7 +18,7 @@ namespace Alrora
         /// The size sits in the low 16 bits and the structure version in the high bits. The buffer
         /// must be exactly SETTING_SIZE bytes.
         /// </summary>
-        const uint SETTING_VER = 12320 | (1 << 16);
+        const uint SETTING_VER = SETTING_SIZE | (1 << 16);
         // Après la version et le nom UTF-16 (4096 octets) : identifiant, type, emplacement ; valeur courante plus loin.
         const int OFF_ID = 4100, OFF_TYPE = 4104, OFF_LOCATION = 4108, OFF_CURRENT = 8220;
         const int NVAPI_SETTING_NOT_FOUND = -160;
